@@ -1,5 +1,3 @@
-using Common.Infrastructure.Constants;
-using Common.Infrastructure.Extensions;
 using Common.Infrastructure.Helpers;
 using Cropping.Converters;
 using Cropping.Enums;
