@@ -11,13 +11,13 @@ namespace Common.Infrastructure.Helpers
     {
         #region Static Methods
         /// <summary>
-        /// Returns a copy of the matrix.
+        /// Returns a copy of the matrix; Matrix is a value type, so the argument already is one.
         /// </summary>
         /// <param name="matrix"></param>
         /// <returns></returns>
         public static Matrix CopyMatrixTransform(Matrix matrix)
         {
-            return new Matrix(matrix.M11, matrix.M12, matrix.M21, matrix.M22, matrix.OffsetX, matrix.OffsetY);
+            return matrix;
         }
 
         /// <summary>
