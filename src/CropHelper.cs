@@ -393,7 +393,7 @@ namespace Cropping
                 if (newCropPxWidth > imagePxSize.Width)
                 {
                     width = imagePxSize.Width;
-                    height = (int)(width * cropRatioCoefficient);
+                    height = (int)(width / cropRatioCoefficient);
                 }
             }
         }
