@@ -213,10 +213,10 @@ namespace Cropping
         {
             // Rounds to whole units for whole-number presets and to one decimal for 8.5. Example:
             // 1600x900 against 16:9 gives 900 / (1600 / 16) = 9, a match.
-            var precession = aspectHeight % 1 == 0 ? 0 : 1;
+            var precision = aspectHeight % 1 == 0 ? 0 : 1;
 
             return Equals(
-                Math.Round(cropHeight / (cropWidth / aspectWidth), precession),
+                Math.Round(cropHeight / (cropWidth / aspectWidth), precision),
                 aspectHeight);
         }
 
@@ -361,7 +361,7 @@ namespace Cropping
         public void GetInvertNewCropSize(
             DSize imagePxSize,
             int newCropPxWidth,
-            int newCropPxHeigth,
+            int newCropPxHeight,
             CropRatioEnum cropRatio,
             bool isRatioInvert,
             double imageWidthToHeightRatio,
@@ -370,7 +370,7 @@ namespace Cropping
             out int height)
         {
             width = newCropPxWidth;
-            height = newCropPxHeigth;
+            height = newCropPxHeight;
 
             var cropRatioCoefficient = GetRatioCoefficient(
                 cropRatio,
@@ -380,7 +380,7 @@ namespace Cropping
 
             if (isRatioInvert)
             {
-                if (newCropPxHeigth > imagePxSize.Height)
+                if (newCropPxHeight > imagePxSize.Height)
                 {
                     height = imagePxSize.Height;
                     width = (int)(height * cropRatioCoefficient);
@@ -684,7 +684,7 @@ namespace Cropping
                 var iterationWidthCount = 0;
                 while (result == false || (iterationWidthCount <= _maxTuningIterationSteps))
                 {
-                    var _db_GetIntersectedIterationResizedCropSize = GetIntersectedIterationResizedCropSize(
+                    var intersectedPoints = GetIntersectedIterationResizedCropSize(
                         matrix,
                         controlSize,
                         true,
@@ -694,17 +694,17 @@ namespace Cropping
                         resizerVerticalAlignment,
                         ref newCropSize,
                         ref newImageLocation);
-                    if (_db_GetIntersectedIterationResizedCropSize == RectPointEnum.None)
+                    if (intersectedPoints == RectPointEnum.None)
                         return newCropSize;
-                    resizerHorizontalAlignment = GetNextHorizontalAlignment(_db_GetIntersectedIterationResizedCropSize);
-                    resizerVerticalAlignment = GetNextVerticalAlignment(_db_GetIntersectedIterationResizedCropSize);
+                    resizerHorizontalAlignment = GetNextHorizontalAlignment(intersectedPoints);
+                    resizerVerticalAlignment = GetNextVerticalAlignment(intersectedPoints);
                     ++iterationWidthCount;
                 }
 
                 var iterationHeightCount = 0;
                 while (result == false || (iterationHeightCount <= _maxTuningIterationSteps))
                 {
-                    var _db_GetIntersectedIterationResizedCropSize1 = GetIntersectedIterationResizedCropSize(
+                    var intersectedPoints = GetIntersectedIterationResizedCropSize(
                         matrix,
                         controlSize,
                         true,
@@ -715,10 +715,10 @@ namespace Cropping
                         ref newCropSize,
                         ref newImageLocation);
 
-                    if (_db_GetIntersectedIterationResizedCropSize1 == RectPointEnum.None)
+                    if (intersectedPoints == RectPointEnum.None)
                         return newCropSize;
-                    resizerHorizontalAlignment = GetNextHorizontalAlignment(_db_GetIntersectedIterationResizedCropSize1);
-                    resizerVerticalAlignment = GetNextVerticalAlignment(_db_GetIntersectedIterationResizedCropSize1);
+                    resizerHorizontalAlignment = GetNextHorizontalAlignment(intersectedPoints);
+                    resizerVerticalAlignment = GetNextVerticalAlignment(intersectedPoints);
                     ++iterationHeightCount;
                 }
 
@@ -820,8 +820,8 @@ namespace Cropping
             Point cropDragDelta,
             HorizontalAlignment resizerHorizontalAlignment,
             VerticalAlignment resizerVerticalAlignment,
-            out Size cropSizelastNotIntersection,
-            out Point imageLocationlastNotIntersection,
+            out Size cropSizeLastNotIntersection,
+            out Point imageLocationLastNotIntersection,
             CropRatioEnum cropRatio,
             bool isRatioInvert,
             double customCropWidthToHeightRatio,
@@ -832,8 +832,8 @@ namespace Cropping
             double pixelToUnitRatio)
         {
             var matrix = MatrixHelper.CopyMatrixTransform(currentMatrix);
-            imageLocationlastNotIntersection = imageRect.Location;
-            cropSizelastNotIntersection = cropSize;
+            imageLocationLastNotIntersection = imageRect.Location;
+            cropSizeLastNotIntersection = cropSize;
 
             var imageWidthToHeightRatio = GetWidthToHeightRatio(imagePixelSize);
             if (double.IsNaN(imageWidthToHeightRatio))
@@ -880,21 +880,21 @@ namespace Cropping
 
                     if (intersectedPoint != RectPointEnum.None)
                     {
-                        adjustedImageLocation.X = imageLocationlastNotIntersection.X;
-                        adjustedImageLocation.Y = imageLocationlastNotIntersection.Y;
+                        adjustedImageLocation.X = imageLocationLastNotIntersection.X;
+                        adjustedImageLocation.Y = imageLocationLastNotIntersection.Y;
 
-                        adjustedCropSize.Width = cropSizelastNotIntersection.Width;
-                        adjustedCropSize.Height = cropSizelastNotIntersection.Height;
+                        adjustedCropSize.Width = cropSizeLastNotIntersection.Width;
+                        adjustedCropSize.Height = cropSizeLastNotIntersection.Height;
 
                         return;
                     }
                     else
                     {
-                        imageLocationlastNotIntersection.X = adjustedImageLocation.X;
-                        imageLocationlastNotIntersection.Y = adjustedImageLocation.Y;
+                        imageLocationLastNotIntersection.X = adjustedImageLocation.X;
+                        imageLocationLastNotIntersection.Y = adjustedImageLocation.Y;
 
-                        cropSizelastNotIntersection.Width = adjustedCropSize.Width;
-                        cropSizelastNotIntersection.Height = adjustedCropSize.Height;
+                        cropSizeLastNotIntersection.Width = adjustedCropSize.Width;
+                        cropSizeLastNotIntersection.Height = adjustedCropSize.Height;
                     }
                 }
                 else
@@ -912,13 +912,13 @@ namespace Cropping
                         if (intersectedPoint != RectPointEnum.None)
                         {
                             adjustedDeltaX = true;
-                            adjustedImageLocation.X = imageLocationlastNotIntersection.X;
-                            adjustedCropSize.Width = cropSizelastNotIntersection.Width;
+                            adjustedImageLocation.X = imageLocationLastNotIntersection.X;
+                            adjustedCropSize.Width = cropSizeLastNotIntersection.Width;
                         }
                         else
                         {
-                            imageLocationlastNotIntersection.X = adjustedImageLocation.X;
-                            cropSizelastNotIntersection.Width = adjustedCropSize.Width;
+                            imageLocationLastNotIntersection.X = adjustedImageLocation.X;
+                            cropSizeLastNotIntersection.Width = adjustedCropSize.Width;
                         }
                     }
 
@@ -934,13 +934,13 @@ namespace Cropping
                         if (intersectedPoint != RectPointEnum.None)
                         {
                             adjustedDeltaY = true;
-                            adjustedImageLocation.Y = imageLocationlastNotIntersection.Y;
-                            adjustedCropSize.Height = cropSizelastNotIntersection.Height;
+                            adjustedImageLocation.Y = imageLocationLastNotIntersection.Y;
+                            adjustedCropSize.Height = cropSizeLastNotIntersection.Height;
                         }
                         else
                         {
-                            imageLocationlastNotIntersection.Y = adjustedImageLocation.Y;
-                            cropSizelastNotIntersection.Height = adjustedCropSize.Height;
+                            imageLocationLastNotIntersection.Y = adjustedImageLocation.Y;
+                            cropSizeLastNotIntersection.Height = adjustedCropSize.Height;
                         }
                     }
                 }
@@ -1485,8 +1485,8 @@ namespace Cropping
             RectPointEnum point,
             RectPointEnum relatedPoints)
         {
-            var imageWidthToHeightRatio = GetWidthToHeightRatio(cropData.CropSize);
-            if (double.IsNaN(imageWidthToHeightRatio))
+            var cropWidthToHeightRatio = GetWidthToHeightRatio(cropData.CropSize);
+            if (double.IsNaN(cropWidthToHeightRatio))
             {
                 return cropData.ImageLocation;
             }
