@@ -976,19 +976,19 @@ namespace Cropping
 			helper.GetInvertNewCropSize(ImageSizePx, width, height, CropRatio, IsRatioInvert,_imageWidthToHeightRatio, CustomCropWidthToHeightRatio,
 				out newCropWidth, out newCropHeight);
 
-			double width_ScreenSize = helper.ConvertPixelsToScreenUnits(newCropWidth, PixelToUnitRatio);
-			double height_ScreenSize = helper.ConvertPixelsToScreenUnits(newCropHeight, PixelToUnitRatio);
+			double widthScreenSize = helper.ConvertPixelsToScreenUnits(newCropWidth, PixelToUnitRatio);
+			double heightScreenSize = helper.ConvertPixelsToScreenUnits(newCropHeight, PixelToUnitRatio);
 
 			// The first pass resizes from the top-right corner. The height delta is old minus new
 			// because moving the top edge up, a negative delta, makes the crop taller.
-			double cropDeltaWidth = width_ScreenSize - CropSize.Width; 
-			double cropDeltaHeight = CropSize.Height - height_ScreenSize;
+			double cropDeltaWidth = widthScreenSize - CropSize.Width; 
+			double cropDeltaHeight = CropSize.Height - heightScreenSize;
 
 			ResizeCrop(new Point(cropDeltaWidth, cropDeltaHeight), HorizontalAlignment.Right, VerticalAlignment.Top);
 
 			// If the first pass was limited, the remaining width difference is applied from the
 			// left edge. A negative delta moves that edge left and widens the crop.
-			double cropDeltaX = CropSize.Width - width_ScreenSize;
+			double cropDeltaX = CropSize.Width - widthScreenSize;
 
 			// Only a remaining difference triggers a second pass.
 			if (Math.Abs(cropDeltaX) > 0)
@@ -996,7 +996,7 @@ namespace Cropping
 				ResizeCrop(new Point(cropDeltaX, 0), HorizontalAlignment.Left, VerticalAlignment.Stretch);
 			}
 
-			double cropDeltaY = height_ScreenSize - CropSize.Height;
+			double cropDeltaY = heightScreenSize - CropSize.Height;
 
 			if (Math.Abs(cropDeltaY) > 0)
 			{
@@ -1087,7 +1087,7 @@ namespace Cropping
 
 			System.Drawing.Point rotatingPoint = new System.Drawing.Point(ImageSizePx.Width/2, ImageSizePx.Height /2);
 
-			Size minCropSize = helper.GetInscribedRect(ImageSize, 0, ratioCoefficient).Size;
+			Size maxCropSize = helper.GetInscribedRect(ImageSize, 0, ratioCoefficient).Size;
 
 			// Passing -Angle keeps the current rotation, because InitImageTransform sets Angle
 			// back to the negation of its argument.
@@ -1096,7 +1096,7 @@ namespace Cropping
 
 			Point imageLocationCenter = helper.GetCenteredLocation(ImageSize, ControlSize);
 
-			Size cropNewSize = helper.TryIncreaseCropSize(_currentMatrix, minCropSize, CropRatio, IsRatioInvert,
+			Size cropNewSize = helper.TryIncreaseCropSize(_currentMatrix, maxCropSize, CropRatio, IsRatioInvert,
 				CustomCropWidthToHeightRatio, ControlSize, Angle, CropSize, new Rect(ImageLocation, ImageSize), ImageSizePx,
 				out imageLocationCenter, PixelToUnitRatio, CropLocationInPixel, CropPixelWidth, CropPixelHeight);
 
@@ -1247,13 +1247,13 @@ namespace Cropping
 
 				cropData.CurrentMatrix = _currentMatrix;
 
-				bool flag = helper.MoveImageResizeCropOnRotate(cropData, oldAngle, newAngle, maxCropSize, ImageSizePx,
+				bool isCropFitted = helper.MoveImageResizeCropOnRotate(cropData, oldAngle, newAngle, maxCropSize, ImageSizePx,
 					CropLocationInPixel, CropPixelWidth, CropPixelHeight);
 
 				newCropSize = cropData.CropSize; 
 				newImageLocation = cropData.ImageLocation;
 
-				if (!flag)
+				if (!isCropFitted)
 				{
 					Angle = angle - tuningStep;
 					_currentMatrix = MatrixHelper.RotateMatrixTransform(_currentMatrix, -tuningStep, imageCenter);
@@ -1321,7 +1321,7 @@ namespace Cropping
 		}
 		
 
-		private void InitRationInvert()
+		private void InitRatioInvert()
 		{
 			IsRatioInvert = false;
 		}
@@ -1380,7 +1380,7 @@ namespace Cropping
 			_turnCrop.SetNewCursorPosition(CropLocation, CropSize, this);
 		}
 
-		private bool IsNeedInvert(Point dragDelta)  
+		private bool IsNeedInvert(Point dragPoint)  
 		{
 			if (_turnCrop.ResizingPoint == RectPointEnum.None)
 			{
@@ -1396,7 +1396,7 @@ namespace Cropping
 				return false;
 			}
 
-			return _turnCrop.IsNeedTurn(CropLocation, CropSize, dragDelta);
+			return _turnCrop.IsNeedTurn(CropLocation, CropSize, dragPoint);
 		}
 
 		private void InvertCrop()
@@ -1429,7 +1429,7 @@ namespace Cropping
 			UpdateImageSize();
 
 			CheckCropRatio(sourcePixelSize, cropPixelSize);
-			InitRationInvert();
+			InitRatioInvert();
 
 			InitImageTransform(cropPixelSize, cropAngle, cropCenter);
 		}
@@ -1519,7 +1519,7 @@ namespace Cropping
 		public void SetCropRatio(CropRatioEnum ratio, double customRatioWidth = Double.NaN, double customRatioHeight = Double.NaN)
 		{
 			// Choosing a ratio always resets the orientation to not inverted.
-			InitRationInvert();
+			InitRatioInvert();
 			// The custom values are normalised before CropRatio is set, because
 			// UpdateCropRatioRelated reads them.
 			UpdateCustomCropRatioWidthHeight(customRatioWidth, customRatioHeight);
@@ -1532,7 +1532,7 @@ namespace Cropping
 
 		public void SetGoldenRatio(bool isGoldenRatio)
 		{
-			InitRationInvert();
+			InitRatioInvert();
 
 			IsGoldenRatio = isGoldenRatio;
 		}
