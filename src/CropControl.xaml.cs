@@ -619,14 +619,12 @@ namespace Cropping
 			// AngleBetween gives the signed angle in degrees between the previous and current
 			// vectors from the control centre to the mouse. The result is tripled, so sweeping the
 			// mouse 10 degrees around the centre rotates the image by 30.
-			double difAngle = 3.0 * Vector.AngleBetween(_rotationImageInfo.NextVector, nextVector); 
+			double deltaAngle = RotationImageInfo.DeltaAngleCoefficient * Vector.AngleBetween(_rotationImageInfo.NextVector, nextVector); 
 		
 			// The stored vector is replaced on every event, so each delta measures only the change
 			// since the previous event rather than since the drag started.
 			_rotationImageInfo.NextVector = nextVector; // Not to update the changed angle
 
-			double deltaAngle = difAngle;
-			
 			RotateImage(deltaAngle);
 
 			UpdateCurrentResizeRotateMousePosition();

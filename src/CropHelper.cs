@@ -1700,9 +1700,9 @@ namespace Cropping
         }
 
         /// <summary>
-        /// Scales the crop by the tighter of the two fit ratios, rounds down and keeps at least 100
-        /// per side, the same value as the minimum crop constants. Example: a 1000x800 image with a
-        /// 1250x800 box gives a scale of 0.8, so 500x300 becomes 400x240.
+        /// Scales the crop by the tighter of the two fit ratios, rounds down and keeps at least the
+        /// minimum crop size per side. Example: a 1000x800 image with a 1250x800 box gives a scale
+        /// of 0.8, so 500x300 becomes 400x240.
         /// </summary>
         private Size ScaleSizeToFit(DSize imageSizePx, Rect boundingBox, Size cropUISize)
         {
@@ -1713,8 +1713,8 @@ namespace Cropping
             double numWidth = Math.Floor(cropUISize.Width * scale);
             double numHeight = Math.Floor(cropUISize.Height * scale);
 
-            cropUISize.Width = numWidth < 100 ? 100 : numWidth;
-            cropUISize.Height = numHeight < 100 ? 100 : numHeight;
+            cropUISize.Width = numWidth < _minCropScreenUnitsWidth ? _minCropScreenUnitsWidth : numWidth;
+            cropUISize.Height = numHeight < _minCropScreenUnitsHeight ? _minCropScreenUnitsHeight : numHeight;
 
             return cropUISize;
         }
