@@ -1,5 +1,4 @@
 using System;
-using System.CodeDom.Compiler;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -793,10 +792,8 @@ namespace Cropping
 
 		private void UpdateCropPixelSizeFromScreen()
 		{
-			Size cropSize = new Size(CropSize.Width, CropSize.Height);
-
-			int width = helper.ConvertScreenUnitsToPixels(cropSize.Width, PixelToUnitRatio);
-			int height = helper.ConvertScreenUnitsToPixels(cropSize.Height, PixelToUnitRatio);
+			int width = helper.ConvertScreenUnitsToPixels(CropSize.Width, PixelToUnitRatio);
+			int height = helper.ConvertScreenUnitsToPixels(CropSize.Height, PixelToUnitRatio);
 
 			// A pixel size within round(PixelToUnitRatio) of the image size snaps to the full
 			// image size, so rounding in the conversion does not leave a sliver. With a width of

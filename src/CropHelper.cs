@@ -183,7 +183,7 @@ namespace Cropping
                     cropWidth, cropHeight,
                     sourceImage.DpiX,
                     sourceImage.DpiY,
-                    System.Windows.Media.PixelFormats.Default);
+                    PixelFormats.Default);
 
             resultImage.Render(canvas);
 
@@ -764,7 +764,7 @@ namespace Cropping
 
             var deltaImage = GetDeltaImage(deltaCropMore, resizerHorizontalAlignment, resizerVerticalAlignment);
 
-            if (isRaiseCropSize == true)
+            if (isRaiseCropSize)
             {
                 newCropSize.Width -= deltaCropMore.X;
                 newCropSize.Height -= deltaCropMore.Y;

@@ -40,7 +40,7 @@ namespace Cropping.Helpers
             if (!(item is T))
                 return default(T);
 
-            return (T)resource[resourceKey];
+            return (T)item;
         }
 
         /// <summary>

@@ -92,8 +92,7 @@ namespace Cropping.Models
 
             // The image ratio is derived from the pixel size, not from ImageSize in control units,
             // so it does not depend on the current zoom in CurrentMatrix.
-            var c = new CropHelper();
-            ImageWidthToHeightRatio = c.GetWidthToHeightRatio(ImagePixelSize);
+            ImageWidthToHeightRatio = new CropHelper().GetWidthToHeightRatio(ImagePixelSize);
         }
     }
 }
